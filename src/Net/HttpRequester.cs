@@ -56,6 +56,7 @@ namespace App.Net
 			}
 			catch (System.Net.WebException ex)
 			{
+				result.ResponseData = ex.Message;
                 using (this.httpWebResponse = (HttpWebResponse)ex.Response)
                 {
                     this.GetResponseData(info, result);
@@ -301,7 +302,10 @@ namespace App.Net
                 if (buffer != null)
                 {
                     this.httpWebRequest.ContentLength = buffer.Length;
-                    this.httpWebRequest.GetRequestStream().Write(buffer, 0, buffer.Length);
+                    using (Stream requestStream = this.httpWebRequest.GetRequestStream())
+                    {
+                        requestStream.Write(buffer, 0, buffer.Length);
+                    }
                 }
             }
         }

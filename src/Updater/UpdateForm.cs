@@ -126,8 +126,10 @@ namespace App.Updater
     		wc.DownloadFileCompleted += new AsyncCompletedEventHandler(client_DownloadFileCompleted);
     		_filesizes = readServerFilesize(_server + Resources.StringTable.jg(292));
     		
-    		if(_filesizes==0)
+    		if(_filesizes==0){
     			StartApp();
+    			return;
+    		}
     		
     		_filescounted = 0;
         	_filesizescountedplussizecurrentfile = 0;
@@ -295,7 +297,7 @@ namespace App.Updater
 			doc.XmlResolver = null;
 			try{
 								
-				doc.Load(fileName);
+				doc.Load(Application.StartupPath +Resources.StringTable.jg(786) + fileName);
 				XmlNode allsections;
 				allsections=doc.SelectSingleNode(Resources.StringTable.jg(686));
 				XmlElement section = (XmlElement)allsections.SelectSingleNode(Resources.StringTable.jg(716) + key + Resources.StringTable.jg(744));
