@@ -89,10 +89,10 @@ namespace App.Tests
         }
 
         [Fact]
-        public void ReturnTypeLowerCasesTheBody()
+        public void LowerCaseResponseLowerCasesTheBody()
         {
             HttpRequestOptions options = new HttpRequestOptions();
-            options.ReturnType = true;
+            options.LowerCaseResponse = true;
             Assert.Equal("mixed", Send(options, 200, "text/plain", Encoding.ASCII.GetBytes("MiXeD")).ResponseData);
         }
 

@@ -31,7 +31,7 @@ namespace Requests
         public string CookieHeader { get; set; }
         public CookieMode CookieAction { get; set; }
         public CookieCollection RequestCookies { get; set; }
-        public bool Allowautoredirect { get; set; }
+        public bool AllowAutoRedirect { get; set; }
         public int MaxAutomaticRedirections { get; set; }
         public int ConnectionLimit { get; set; }
         public WebHeaderCollection Headers { get; set; }
@@ -45,6 +45,6 @@ namespace Requests
         public string PostData { get; set; }
         public byte[] PostDataBuffer { get; set; }
         public ResultFormat BinaryResult { get; set; }
-        public bool ReturnType { get; set; }
+        public bool LowerCaseResponse { get; set; }
     }
 }

@@ -66,7 +66,7 @@ namespace App.Net
 			{
 				result.ResponseData = e.Message;
 			}
-			if (info.ReturnType)
+			if (info.LowerCaseResponse)
 			{
                 result.ResponseData = result.ResponseData.ToLower();
 			}
@@ -147,8 +147,7 @@ namespace App.Net
 
         private byte[] GetData()
         {
-            byte[] resultBytes = null;
-            MemoryStream tempStream = new MemoryStream();
+            MemoryStream tempStream;
             if (this.httpWebResponse.ContentEncoding != null && this.httpWebResponse.ContentEncoding.Equals(Resources.StringTable.jg(1198), StringComparison.InvariantCultureIgnoreCase))
             {
                 tempStream = CopyStream(new GZipStream(this.httpWebResponse.GetResponseStream(), CompressionMode.Decompress));
@@ -157,7 +156,7 @@ namespace App.Net
             {
                 tempStream = CopyStream(this.httpWebResponse.GetResponseStream());
             }
-            resultBytes = tempStream.ToArray();
+            byte[] resultBytes = tempStream.ToArray();
             tempStream.Close();
             return resultBytes;
         }
@@ -181,10 +180,10 @@ namespace App.Net
             SetupRequestCore(info);
             SetupRequestHeaders(info);
             SetupProxy(info);
-            SetupRequestPropeties(info);
+            SetupRequestProperties(info);
         }
 
-        private void SetupRequestPropeties(HttpRequestOptions info)
+        private void SetupRequestProperties(HttpRequestOptions info)
         {
             if (info.ProtocolVersion != null)
                 this.httpWebRequest.ProtocolVersion = info.ProtocolVersion;
@@ -196,7 +195,7 @@ namespace App.Net
             this.httpWebRequest.ReadWriteTimeout = info.ReadWriteTimeout;
 
             if (info.IfModifiedSince.HasValue)
-                this.httpWebRequest.IfModifiedSince = Convert.ToDateTime(info.IfModifiedSince);
+                this.httpWebRequest.IfModifiedSince = info.IfModifiedSince.Value;
 
             this.httpWebRequest.Accept = info.Accept;
             this.httpWebRequest.ContentType = info.ContentType;
@@ -209,7 +208,7 @@ namespace App.Net
             SetupRequestCookies(info);
             
             this.httpWebRequest.Referer = info.Referer;
-            this.httpWebRequest.AllowAutoRedirect = info.Allowautoredirect;
+            this.httpWebRequest.AllowAutoRedirect = info.AllowAutoRedirect;
             if (info.MaxAutomaticRedirections > 0) {
                 this.httpWebRequest.MaximumAutomaticRedirections = info.MaxAutomaticRedirections;
             }
@@ -345,7 +344,7 @@ namespace App.Net
         }
         #endregion
 
-        private bool CheckValidationResult(object sender, X509Certificate ca509Cert, X509Chain chain, SslPolicyErrors errors)
+        private bool CheckValidationResult(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
         {
             return errors == SslPolicyErrors.None;
         }
