@@ -41,7 +41,7 @@ namespace App.Updater
 			InitializeComponent();
 		}
 		
-		void Form1_Load(object sender, EventArgs e)
+		void UpdateForm_Load(object sender, EventArgs e)
 		{
 		    try{
 				abort=false;
@@ -94,7 +94,7 @@ namespace App.Updater
     	
     	private void DownloadZipFiles()
     	{
-    		wc.DownloadProgressChanged += new DownloadProgressChangedEventHandler(delegate(object wcsender, DownloadProgressChangedEventArgs ex) 
+    		wc.DownloadProgressChanged += new DownloadProgressChangedEventHandler(delegate(object wcsender, DownloadProgressChangedEventArgs e) 
     		{
     			if(abort){
     				if(wc.IsBusy){
@@ -114,12 +114,11 @@ namespace App.Updater
     				StartApp();
     			}
     			
-    			lbFile.Text = string.Format(CultureInfo.InvariantCulture,Resources.StringTable.jg(1486), _currentfile , bytesToSize(ex.BytesReceived),bytesToSize(ex.TotalBytesToReceive));
+    			lbFile.Text = string.Format(CultureInfo.InvariantCulture,Resources.StringTable.jg(1486), _currentfile , bytesToSize(e.BytesReceived),bytesToSize(e.TotalBytesToReceive));
 				
-    			_lastnumberofbytesreceived = ex.TotalBytesToReceive;
-				float  tempf = (float)( _filesizescountedplussizecurrentfile + ex.BytesReceived) / (float)_filesizes;
-    			pbTotal.Value = Convert.ToInt32(tempf * 100);
-				pbFile.Value = ex.ProgressPercentage;
+    			_lastnumberofbytesreceived = e.TotalBytesToReceive;
+    			pbTotal.Value = Convert.ToInt32((float)( _filesizescountedplussizecurrentfile + e.BytesReceived) / _filesizes * 100);
+				pbFile.Value = e.ProgressPercentage;
 				
 				
 			});
@@ -199,12 +198,12 @@ namespace App.Updater
 		    	ShowMessage(ex.Message);
 		    }
     	}
-		private void Download(int filelistJndex)
+		private void Download(int filelistIndex)
 		{
 			try{
 				_filescounted++;
 				
-    			_currentfile = _filelist[filelistJndex];
+    			_currentfile = _filelist[filelistIndex];
     			
     			lbTotal.Text = string.Format(CultureInfo.InvariantCulture,Resources.StringTable.jg(504), _filescounted,_numberoffiles,bytesToSize(_filesizes));
     			
@@ -229,10 +228,10 @@ namespace App.Updater
 			return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
 		}
 		
-		static string bytesToSize(long lengtBytes)
+		static string bytesToSize(long lengthBytes)
 		{
 			string sizeString="";
-			float sizeFloat = lengtBytes;
+			float sizeFloat = lengthBytes;
 			
 			if(sizeFloat/1024 > 1)
 			{
@@ -321,13 +320,13 @@ namespace App.Updater
 		static string GetUpdateVersion(string theURL)
 		{
 			string result="";
-			string localVersions=theURL + Resources.StringTable.jg(380);
+			string serverVersions=theURL + Resources.StringTable.jg(380);
 			try
 			{
 				WebClient _wc = new WebClient();
-				Stream S = _wc.OpenRead(localVersions);            
+				Stream strmResponse = _wc.OpenRead(serverVersions);            
 				
-				XmlTextReader xmlReader = new XmlTextReader(S);
+				XmlTextReader xmlReader = new XmlTextReader(strmResponse);
 				xmlReader.XmlResolver = null;
 				
 				while(xmlReader.Read())
@@ -340,7 +339,7 @@ namespace App.Updater
 				}
 				
 				xmlReader.Close();
-				S.Close();
+				strmResponse.Close();
 			}
 			
 			catch(WebException ex)
@@ -408,7 +407,7 @@ namespace App.Updater
 			this.btCancel.TabIndex = 8;
 			this.btCancel.Text = Resources.StringTable.jg(968);
 			this.btCancel.UseVisualStyleBackColor = true;
-			this.btCancel.Click += Button1Click;
+			this.btCancel.Click += BtCancelClick;
 			// 
 			// UpdateForm
 			// 
@@ -430,7 +429,7 @@ namespace App.Updater
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
 			this.Text = Resources.StringTable.jg(992);
 			this.TopMost = true;
-			Load += Form1_Load;
+			Load += UpdateForm_Load;
 			this.ResumeLayout(false);
 			this.PerformLayout();
 		}
@@ -464,7 +463,7 @@ namespace App.Updater
 		    }
 		}
 		
-		void Button1Click(object sender, EventArgs e)
+		void BtCancelClick(object sender, EventArgs e)
 		{
 			abort=true;
 		}
